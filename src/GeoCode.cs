@@ -15,9 +15,11 @@ namespace ReaderUtils
     /// </summary>
     public class GeoCode
     {
-        private static readonly string ApiKey = "YOUR_GOOGLE_API_KEY";
-        private static readonly string GoogleGeoURL = "https://maps.googleapis.com/maps/api/geocode/json?address={0}&key={1}";
-        private static readonly string GoogleGeoReverseURL = "https://maps.googleapis.com/maps/api/geocode/json?latlng={0},{1}&key={2}";
+        // The calling program's environment may give its own key and point the lookups at another server.
+        private static readonly string ApiKey = Environment.GetEnvironmentVariable("GOOGLE_API_KEY") ?? "YOUR_GOOGLE_API_KEY";
+        private static readonly string GoogleGeoServer = Environment.GetEnvironmentVariable("GOOGLE_GEO_SERVER") ?? "https://maps.googleapis.com";
+        private static readonly string GoogleGeoURL = GoogleGeoServer + "/maps/api/geocode/json?address={0}&key={1}";
+        private static readonly string GoogleGeoReverseURL = GoogleGeoServer + "/maps/api/geocode/json?latlng={0},{1}&key={2}";
         private string _PointOfInterest;
         private string _Neighborhood;
         private string _Address;
