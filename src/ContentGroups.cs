@@ -6,6 +6,7 @@ using MySql.Data.MySqlClient;
 using System.Security.Cryptography;
 using System.Collections;
 using System.Data;
+using System.Text.RegularExpressions;
 
 namespace ReaderUtils
 {
@@ -66,6 +67,12 @@ namespace ReaderUtils
             }
 
             return output;
+        }
+
+        // Error messages show a connection string with its password masked.
+        private static string HidePassword(string connectionString)
+        {
+            return Regex.Replace(connectionString ?? "", @"\b(password|pwd)\s*=\s*('[^']*'|""[^""]*""|[^;]*)", "$1=*****", RegexOptions.IgnoreCase);
         }
 
 
@@ -155,7 +162,7 @@ namespace ReaderUtils
             }
             catch (Exception ex)
             {
-                errorMsg = ex.Message + " : [" + connectionString + "]";
+                errorMsg = ex.Message + " : [" + HidePassword(connectionString) + "]";
                 return false;
             }
 
@@ -191,7 +198,7 @@ namespace ReaderUtils
             }
             catch (Exception ex)
             {
-                errorMsg = ex.Message + " : ConnectionString used: " + conn.ConnectionString;
+                errorMsg = ex.Message + " : ConnectionString used: " + HidePassword(conn.ConnectionString);
                 
                 return false;
             }
@@ -244,7 +251,7 @@ namespace ReaderUtils
 
             try
             {
-                string connection = string.Format("data source={0};user id={1};password={2};database={3};port={4};Connect Timeout=30;Default Command Timeout=60", dbServer, dbUser, dbPassword, dbName, dbPort);
+                string connection = new MySqlConnectionStringBuilder { Server = dbServer, UserID = dbUser, Password = dbPassword, Database = dbName, Port = (uint)dbPort, ConnectionTimeout = 30, DefaultCommandTimeout = 60 }.ConnectionString;
 
                 using (MySqlConnection conn = new MySqlConnection(connection))
                 {
@@ -289,7 +296,7 @@ namespace ReaderUtils
                 {
                     cmd.CommandType = CommandType.Text;
                     cmd.Connection = dbConn;
-                    dbConn.Open();
+                    if (dbConn.State == ConnectionState.Closed) { dbConn.Open(); }
 
                     // Get Uid and Pass
                     int dbUserId = 0;

@@ -32,7 +32,7 @@ namespace ReaderUtils
 
                 if (!FlowServer.StartsWith("http://") && !FlowServer.StartsWith("https://"))
                 {
-                    validServer = string.Format("http://{0}", FlowServer);
+                    validServer = string.Format("http://{0}", validServer);
                 }
 
                 bool isHttps = IsHttps(validServer);

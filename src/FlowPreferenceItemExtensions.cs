@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -11,7 +12,7 @@ namespace ReaderUtils
 
             if (item != null)
             {
-                return item.Value.ToString();
+                return Convert.ToString(item.Value);
             }
 
             return string.Empty;

@@ -44,11 +44,11 @@ namespace ReaderUtils
             string res = string.Empty;
 
 
-            string webRequest = string.Format(GoogleGeoURL, Uri.EscapeUriString(text), ApiKey);
+            string webRequest = string.Format(GoogleGeoURL, Uri.EscapeDataString(text), ApiKey);
 
             try
             {
-                WebClient wc = new WebClient();
+                using (WebClient wc = new WebClient())
                 using (var stream = await wc.OpenReadTaskAsync(webRequest))
                 {
                     using (StreamReader reader = new StreamReader(stream))
@@ -90,10 +90,12 @@ namespace ReaderUtils
             string webRequest = string.Format(CultureInfo.InvariantCulture, GoogleGeoReverseURL, latitude, longitude, ApiKey);
             try
             {
-                WebClient wc = new WebClient();
-                StreamReader reader = new StreamReader(wc.OpenRead(webRequest));
-                res = reader.ReadToEnd();
-                reader.Close();
+                using (WebClient wc = new WebClient())
+                using (StreamReader reader = new StreamReader(wc.OpenRead(webRequest)))
+                {
+                    res = reader.ReadToEnd();
+                    reader.Close();
+                }
             }
             catch (WebException)
             {
@@ -356,9 +358,8 @@ namespace ReaderUtils
         {
             get
             {
-                // Uses the current culture, so 51.5 and -0.1 give "51.5,-0.1" only where '.' is
-                // the decimal separator.
-                return string.Format("{0},{1}", Latitude, Longitude);
+                // InvariantCulture keeps '.' as the decimal point, so 51.5 and -0.1 give "51.5,-0.1".
+                return string.Format(CultureInfo.InvariantCulture, "{0},{1}", Latitude, Longitude);
             }
         }
     }

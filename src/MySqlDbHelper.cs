@@ -7,7 +7,7 @@ namespace ReaderUtils
 {
 	/// <summary>
 	/// When built from settings, it holds a ConnectionString but no connection, so GetConnection
-	/// returns null. When built from an existing connection, it holds that connection and an empty
+	/// returns null. When built from an existing connection, it holds that connection and its
 	/// ConnectionString, which the async methods and GetConfigValueAsync use.
 	/// </summary>
 	public class MySqlDbHelper
@@ -96,7 +96,7 @@ namespace ReaderUtils
 			MySQLPort = builder.Port;
 			MySQLDbName = builder.Database;
 			SSLMode = builder.SslMode;
-			ConnectionString = "";
+			ConnectionString = existingConn.ConnectionString;
 		}
 
 		public Exception LastException { get; set; }

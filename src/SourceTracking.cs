@@ -128,17 +128,16 @@ namespace ReaderUtils
         {
             int returnId = 0; // return value
 
-            // The {0} slot takes either nothing or the customID filter; only those two fixed
+            // The {0} slot takes either the name filter or the customID filter; only those two fixed
             // strings are formatted in, while all values go through parameters.
             string sqlGet = "SELECT `ID` FROM `data_source` WHERE `app_guid`=@appGuid AND `data_type`=@dataType {0};";
             // we should keep the app guid in it for now - there are some old duplicates around too
-            string sqlCustom = string.IsNullOrEmpty(customId) ? "" : " AND `customID`=@customId";
+            string sqlCustom = string.IsNullOrEmpty(customId) ? " AND `name`=@sourceName" : " AND `customID`=@customId";
 
             string sqlAdd = "INSERT INTO `data_source` (`data_type`,`name`,`short_name`,`app_guid`,`app_name`,`url`,`customID`) VALUES (@dataType, @sourceName, @shortName, @appGuid, @appName, @url, @customId);";
 
-            // When customId is empty the WHERE clause has no customID filter, so the lookup
-            // matches any row of this app and type and ExecuteScalar returns the first ID found;
-            // only a non-empty customId narrows it to one source.
+            // When customId is empty the lookup is by source name within this app and type;
+            // otherwise the customId alone picks the source.
             using (MySqlCommand cmd = new MySqlCommand(string.Format(sqlGet, sqlCustom), conn))
             {
                 cmd.Parameters.AddWithValue("appGuid", this.appGuid);
@@ -149,6 +148,7 @@ namespace ReaderUtils
                 // reference it; the INSERT below reuses this same parameter, so it stores null or
                 // empty as passed.
                 cmd.Parameters.AddWithValue("customId", customId);
+                cmd.Parameters.AddWithValue("sourceName", sourceName);
                 object result = cmd.ExecuteScalar();
                 if (result == null || result == DBNull.Value)
                 {
@@ -158,7 +158,6 @@ namespace ReaderUtils
                     isNewId = true;
                     // no result, add one
                     cmd.CommandText = sqlAdd;
-                    cmd.Parameters.AddWithValue("sourceName", sourceName);
                     cmd.Parameters.AddWithValue("shortName", sourceNameAbbreviation);
                     cmd.Parameters.AddWithValue("appName", this.appName);
                     cmd.Parameters.AddWithValue("url", url);
@@ -208,7 +207,7 @@ namespace ReaderUtils
 
             string sqlGet = "SELECT `ID` FROM `data_source` WHERE `app_guid`=@appGuid AND `data_type`=@dataType {0};";
             // we should keep the app guid in it for now - there are some old duplicates around too
-            string sqlCustom = string.IsNullOrEmpty(customId) ? "" : " AND `customID`=@customId";
+            string sqlCustom = string.IsNullOrEmpty(customId) ? " AND `name`=@sourceName" : " AND `customID`=@customId";
 
             string sqlAdd = "INSERT INTO `data_source` (`data_type`,`name`,`short_name`,`app_guid`,`app_name`,`url`,`customID`) VALUES (@dataType, @sourceName, @shortName, @appGuid, @appName, @url, @customId);";
 
@@ -221,15 +220,15 @@ namespace ReaderUtils
                     cmd.Parameters.AddWithValue("appGuid", this.appGuid);
                     cmd.Parameters.AddWithValue("customId", customId);
                     cmd.Parameters.AddWithValue("dataType", sType.ToString());
+                    cmd.Parameters.AddWithValue("sourceName", sourceName);
                     object result = await cmd.ExecuteScalarAsync();
                     if (result == null || result == DBNull.Value)
                     {
-                        // As in the sync path, an empty customId makes the SELECT match any row of
-                        // this app and type, so a new row is inserted only when none exist yet.
+                        // As in the sync path, an empty customId makes the SELECT match by name, so a
+                        // new row is inserted when no source of this name exists yet.
                         isNewId = true;
                         // no result, add one
                         cmd.CommandText = sqlAdd;
-                        cmd.Parameters.AddWithValue("sourceName", sourceName);
                         cmd.Parameters.AddWithValue("shortName", sourceNameAbbreviation);
                         cmd.Parameters.AddWithValue("appName", this.appName);
                         cmd.Parameters.AddWithValue("url", url);

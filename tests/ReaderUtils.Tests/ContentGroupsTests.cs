@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -51,6 +52,9 @@ namespace ReaderUtils.Tests
 			Assert.False(ContentGroups.ValidateFlowCredentials(TestDb.Server, TestDb.Name, TestDb.Port, TestDb.User, TestDb.Password, "nobody", "editor-pw", out error));
 			Assert.False(ContentGroups.ValidateFlowCredentials(TestDb.Server, TestDb.Name, TestDb.ClosedPort, TestDb.User, TestDb.Password, "editor", "editor-pw", out error));
 			Assert.Contains("ConnectionString used", error);
+			Assert.DoesNotContain("password=" + TestDb.Password, error, StringComparison.OrdinalIgnoreCase);
+			Assert.False(ContentGroups.ValidateFlowCredentialsWithString("server=127.0.0.1;password=secret-pw;no such option=1", "editor", "editor-pw", out error));
+			Assert.DoesNotContain("secret-pw", error);
 		}
 
 		[Fact]

@@ -14,6 +14,7 @@ namespace ReaderUtils.Tests
 			Assert.Contains(prefs, p => p.Group == "General" && p.Name == "ServerName" && (string)p.Value == "Flow stand-in");
 			Assert.Equal("3306", prefs.GetValue("DBPort"));
 			Assert.Equal("", prefs.GetValue("NoSuchKey"));
+			Assert.Equal("", prefs.GetValue("BackupServer"));
 		}
 
 		[Fact]

@@ -29,6 +29,7 @@ namespace ReaderUtils.Tests
 			Assert.Equal(Tuple.Create(39.8017, -89.6437), place.Location);
 
 			Assert.Empty(await GeoCode.Search("Nowhere Lane"));
+			Assert.Equal("Main St & Church St, Burlington, VT 05401, USA", Assert.Single(await GeoCode.Search("Main St & Church St")).Address);
 		}
 
 		[Fact]

@@ -21,6 +21,7 @@ namespace ReaderUtils.Tests
 			{
 				MySqlDbHelper fromConnection = new MySqlDbHelper(existing);
 				Assert.True(fromConnection.Connect());
+				Assert.True(await fromConnection.ConnectAsync());
 				Assert.Same(existing, fromConnection.GetConnection());
 				Assert.Equal(TestDb.Name, fromConnection.MySQLDbName);
 			}

@@ -32,6 +32,13 @@ namespace ReaderUtils.Tests
 			int asyncId = await tracking.GetSourceIdAsync("Reuters", "RTR", SourceTracking.SourceType.Story, null, Guid.NewGuid().ToString());
 			Assert.True(tracking.IsNew);
 			Assert.NotEqual(id, asyncId);
+
+			int evening = tracking.GetSourceId("Evening news", "EN", SourceTracking.SourceType.Program);
+			int morning = await tracking.GetSourceIdAsync("Morning news", "MN", SourceTracking.SourceType.Program);
+			Assert.True(tracking.IsNew);
+			Assert.NotEqual(evening, morning);
+			Assert.Equal(morning, tracking.GetSourceId("Morning news", "MN", SourceTracking.SourceType.Program));
+			Assert.Equal(evening, await tracking.GetSourceIdAsync("Evening news", "EN", SourceTracking.SourceType.Program));
 		}
 
 		[Fact]
