@@ -183,8 +183,7 @@ namespace ReaderUtils
 					if (dbReader.HasRows)
 					{
 						dbReader.Read();
-						int firstItem = dbReader.GetInt32(0);
-						int itemId = firstItem;
+						int itemId = dbReader.GetInt32(0);
 
 						//  keep track of the other items to delete
 						List<int> itemsToDelete = new List<int>();
@@ -194,8 +193,7 @@ namespace ReaderUtils
 							// if not null
 							if (!dbReader.IsDBNull(0)) // not id
 							{
-								firstItem = dbReader.GetInt32(0);
-								itemsToDelete.Add(firstItem);
+								itemsToDelete.Add(dbReader.GetInt32(0));
 							}
 						}
 
