@@ -188,7 +188,6 @@ namespace ReaderUtils
                     {
                         if (rdr.HasRows && rdr.Read())
                         {
-                            int userid = rdr.GetInt32(0);
                             string dbPassword = rdr.GetString(1);
 
                             return ValidatePassword(flowPassword, dbPassword);
@@ -385,13 +384,13 @@ namespace ReaderUtils
 
             // The only implemented version of the hash method is 1
             int version = int.Parse(split[VersionIndex].Substring(1));
-            int itterations = int.Parse(split[IterationIndex]);
+            int iterations = int.Parse(split[IterationIndex]);
             byte[] salt = Convert.FromBase64String(split[SaltIndex]);
             byte[] hash = Convert.FromBase64String(split[Pbkdf2Index]);
 
             if (version == 1)
             {
-                var testHash = PBKDF2(password, salt, itterations, hash.Length);
+                var testHash = PBKDF2(password, salt, iterations, hash.Length);
                 returnValue = SlowEquals(hash, testHash);
             }
 
