@@ -127,7 +127,7 @@ namespace ReaderUtils
                 {
                     foreach (JToken addr in addrComp.Children())
                     {
-                        string shrtName = (string)addr["short_name"];
+                        string shortName = (string)addr["short_name"];
                         string longName = (string)addr["long_name"];
                         var types = addr["types"].Children();
                         // For a component with several types, the first matching branch wins. If
@@ -156,7 +156,7 @@ namespace ReaderUtils
                         {
                             // Only state and country also keep the short name.
                             State = longName;
-                            StateShort = shrtName;
+                            StateShort = shortName;
                         }
                         else if (types.Contains("administrative_area_level_2"))
                         {
@@ -165,7 +165,7 @@ namespace ReaderUtils
                         else if (types.Contains("country"))
                         {
                             Country = longName;
-                            CountryShort = shrtName;
+                            CountryShort = shortName;
                         }
                         else if (types.Contains("postal_code"))
                         {
